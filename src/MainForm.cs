@@ -251,9 +251,12 @@ namespace NossoControle
 
                     case "openExternal":
                         string extUrl = msg["url"]?.ToString();
-                        if (!string.IsNullOrEmpty(extUrl))
+                        Uri extUri;
+                        if (!string.IsNullOrEmpty(extUrl)
+                            && Uri.TryCreate(extUrl, UriKind.Absolute, out extUri)
+                            && (extUri.Scheme == Uri.UriSchemeHttp || extUri.Scheme == Uri.UriSchemeHttps))
                         {
-                            Process.Start(new ProcessStartInfo { FileName = extUrl, UseShellExecute = true });
+                            Process.Start(new ProcessStartInfo { FileName = extUri.AbsoluteUri, UseShellExecute = true });
                             SendSuccessResponse(id, true);
                         }
                         else SendErrorResponse(id, "URL inválida");

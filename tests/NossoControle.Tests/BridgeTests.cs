@@ -36,10 +36,11 @@ namespace NossoControle.Tests
         }
 
         [Fact]
-        public void OpenExternalRejectsAnEmptyUrl()
+        public void OpenExternalRejectsAnythingButWebLinks()
         {
             using var app = new RunningApp("--dev");
             Assert.Equal("URL inválida", (string)app.Call("""{"action":"openExternal","url":"","id":1}""")["error"]);
+            Assert.Equal("URL inválida", (string)app.Call("""{"action":"openExternal","url":"rundll32.exe","id":2}""")["error"]);
         }
 
         [Fact]
