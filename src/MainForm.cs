@@ -292,7 +292,11 @@ namespace NossoControle
 
                     case "downloadAndInstall":
                         string downloadUrl = msg["url"]?.ToString();
-                        if (!string.IsNullOrEmpty(downloadUrl))
+                        Uri downloadUri;
+                        // O instalador só é baixado do mesmo servidor da API
+                        if (!string.IsNullOrEmpty(downloadUrl)
+                            && Uri.TryCreate(downloadUrl, UriKind.Absolute, out downloadUri)
+                            && downloadUri.Host == new Uri(ApiUrl).Host)
                         {
                             DownloadAndInstall(id, downloadUrl);
                         }

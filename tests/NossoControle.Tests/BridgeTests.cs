@@ -90,6 +90,9 @@ namespace NossoControle.Tests
             closed.Stop();
             Assert.StartsWith("Erro ao baixar instalador:",
                 (string)app.Call($$"""{"action":"downloadAndInstall","url":"http://127.0.0.1:{{closedPort}}/setup.exe","id":2}""")["error"]);
+            // Só do host do API_URL (127.0.0.1 no .env.development do teste)
+            Assert.Equal("URL do instalador inválida",
+                (string)app.Call($$"""{"action":"downloadAndInstall","url":"http://localhost:{{closedPort}}/setup.exe","id":3}""")["error"]);
 
             var installer = File.ReadAllBytes(Path.Combine(RunningApp.Root, "tests", "Installer", "bin", "Debug", "Installer.exe"));
             var server = new TcpListener(IPAddress.Loopback, 0);
@@ -104,7 +107,7 @@ namespace NossoControle.Tests
                 stream.Write(installer);
             });
             var port = ((IPEndPoint)server.LocalEndpoint).Port;
-            app.Send($$"""{"action":"downloadAndInstall","url":"http://127.0.0.1:{{port}}/setup.exe","id":3}""");
+            app.Send($$"""{"action":"downloadAndInstall","url":"http://127.0.0.1:{{port}}/setup.exe","id":4}""");
             Assert.Contains("detail: { pct: 0 }", RunningApp.Args(app.WaitFor("ExecuteScriptAsync "))[0]);
             while (!RunningApp.Args(app.WaitFor("ExecuteScriptAsync "))[0].Contains("detail: { pct: 100 }")) { }
             var answer = app.Answer();
