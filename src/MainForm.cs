@@ -24,6 +24,9 @@ namespace NossoControle
         private string ApiUrl = "http://localhost/meu_controle_api";
         private string ApiKey = "";
 
+        // URL do renderer de produção, para onde volta o botão "Tentar novamente" da página sem conexão
+        private string rendererUrl;
+
         public MainForm()
         {
             InitializeComponent();
@@ -218,8 +221,8 @@ namespace NossoControle
                 {
                     // Carrega o renderer fixo do VPS com cache-busting via parâmetros na URL
                     long timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    string url = $"https://meu-controle.example/app?v={AppVersion}&t={timestamp}";
-                    webView.CoreWebView2.Navigate(url);
+                    rendererUrl = $"https://meu-controle.example/app?v={AppVersion}&t={timestamp}";
+                    webView.CoreWebView2.Navigate(rendererUrl);
                 }
             }
             catch (Exception ex)
@@ -427,7 +430,7 @@ namespace NossoControle
                   <div style=""font-size:36px;"">⚡</div>
                   <h2>Sem conexão com o servidor</h2>
                   <p>Verifique sua conexão com a internet e tente novamente.</p>
-                  <button onclick=""location.reload()"">Tentar novamente</button>
+                  <button onclick=""location.href='" + rendererUrl + @"'"">Tentar novamente</button>
                 </body></html>";
                 webView.NavigateToString(errorHtml);
             }

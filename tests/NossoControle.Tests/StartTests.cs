@@ -25,7 +25,9 @@ namespace NossoControle.Tests
             var match = Regex.Match(url, @"^https://meu-controle\.example/app\?v=1\.4\.3\.5&t=(\d+)$");
             Assert.True(match.Success, url);
             Assert.InRange(long.Parse(match.Groups[1].Value), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            Assert.Contains("Sem conexão com o servidor", RunningApp.Args(app.WaitFor("NavigateToString "))[0]);
+            var offlinePage = RunningApp.Args(app.WaitFor("NavigateToString "))[0];
+            Assert.Contains("Sem conexão com o servidor", offlinePage);
+            Assert.Contains($"onclick=\"location.href='{url}'\"", offlinePage);
         }
     }
 }
