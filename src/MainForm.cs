@@ -233,11 +233,12 @@ namespace NossoControle
 
         private void WebView_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
+            int id = 0;
             try
             {
                 var msg = JObject.Parse(e.WebMessageAsJson);
                 string action = msg["action"]?.ToString();
-                int id = msg["id"] != null ? (int)msg["id"] : 0;
+                id = msg["id"] != null ? (int)msg["id"] : 0;
 
                 if (string.IsNullOrEmpty(action) || id == 0) return;
 
@@ -323,6 +324,7 @@ namespace NossoControle
             catch (Exception ex)
             {
                 Console.WriteLine("Erro ao processar mensagem web: " + ex.Message);
+                if (id != 0) SendErrorResponse(id, ex.Message);
             }
         }
 
